@@ -1,0 +1,12 @@
+using RalmeRio.Models;
+
+namespace RalmeRio.Services;
+
+public interface ILauncherVersionStore
+{
+    /// <summary>
+    /// Null when no launcher manifest has been recorded yet.
+    /// </summary>
+    Task<LauncherManifest?> ReadInstalledManifestAsync(CancellationToken cancellationToken);
+    Task WriteInstalledManifestAsync(LauncherManifest manifest, CancellationToken cancellationToken);
+}
