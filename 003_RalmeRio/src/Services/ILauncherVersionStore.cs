@@ -7,6 +7,6 @@ public interface ILauncherVersionStore
     /// <summary>
     /// Null when no launcher manifest has been recorded yet.
     /// </summary>
-    Task<LauncherManifest?> ReadInstalledManifestAsync(CancellationToken cancellationToken);
+    Task<LauncherManifest?> ReadInstalledManifestAsync(CancellationToken cancellationToken = default);
     Task WriteInstalledManifestAsync(LauncherManifest manifest, CancellationToken cancellationToken);
 }

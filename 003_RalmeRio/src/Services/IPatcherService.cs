@@ -26,7 +26,7 @@ public interface IPatcherService
         string apiBaseUrl,
         string platform,
         string launcherPlatform,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Only Result is filled in. RemoteVersion, DownloadBytes and RemoteBuildNumber stay null
         // unless an implementation overrides this.

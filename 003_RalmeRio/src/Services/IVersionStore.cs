@@ -7,6 +7,6 @@ public interface IVersionStore
     /// <summary>
     /// Null means no installed manifest, which callers can treat as not installed.
     /// </summary>
-    Task<GameManifest?> ReadInstalledManifestAsync(CancellationToken cancellationToken);
+    Task<GameManifest?> ReadInstalledManifestAsync(CancellationToken cancellationToken = default);
     Task WriteInstalledManifestAsync(GameManifest manifest, CancellationToken cancellationToken);
 }

@@ -12,7 +12,7 @@ namespace RalmeRio.Services;
 /// <summary>
 /// Checks and applies updates to the launcher's own files.
 /// </summary>
-public class LauncherUpdateService : LauncherUpdateServiceBase
+public class LauncherUpdateService : LauncherUpdateServiceBase, ILauncherUpdateService
 {
     private HttpClient httpClient;
     private string launcherDirectory;

@@ -34,20 +34,20 @@ public record LauncherUpdateCheckOutcome(
 public interface ILauncherUpdateService
 {
     /// <summary>The version running right now, shown on the Settings Version tab. Null in dev.</summary>
-    Task<(string Version, int? BuildNumber)?> GetInstalledVersionAsync(CancellationToken cancellationToken);
+    Task<(string Version, int? BuildNumber)?> GetInstalledVersionAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     ///     Cheap — one small manifest request, no download. Compares the server's authoritative
     ///     version against the installed one. A failed check doesn't remember a failed download,
     ///     so a check stays free to retry.
     /// </summary>
-    Task<LauncherUpdateCheckOutcome> CheckForUpdateAsync(CancellationToken cancellationToken);
+    Task<LauncherUpdateCheckOutcome> CheckForUpdateAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     ///     Download, verify and apply the update, then restart into it. Returning means the
     ///     caller should exit (or replace the running process). Throws on any failure.
     /// </summary>
-    Task BeginUpdateAsync(IProgress<PatchProgressReport> progress, CancellationToken cancellationToken);
+    Task BeginUpdateAsync(IProgress<PatchProgressReport> progress, CancellationToken cancellationToken = default);
 
     /// <summary>
     ///     Drops any memory that a previous <see cref="BeginUpdateAsync" /> failed, so a retry

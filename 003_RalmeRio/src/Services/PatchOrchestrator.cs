@@ -22,3 +22,14 @@ public enum PatchPhase
     Applying,
     UpToDate
 }
+
+/// <summary>
+/// One progress step of a patch or launcher update. PercentComplete runs 0 to 100; the byte counts
+/// are zero when the phase moves no bytes.
+/// </summary>
+public record PatchProgressReport(
+    PatchPhase Phase,
+    double PercentComplete,
+    string StatusText,
+    long BytesDone,
+    long BytesTotal);

@@ -883,6 +883,72 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
+    // Saves a picture of the launcher window. The window renders it, the way it shows the folder
+    // dialog for RequestPickInstallFolder.
+    public Func<string, Task>? RequestSaveScreenshot { get; set; }
+
+    // F12: a PNG in the player's Pictures folder, named by the time it was taken.
+    [RelayCommand]
+    private async Task CaptureScreenshotAsync()
+    {
+        if (RequestSaveScreenshot is null)
+            return;
+
+        string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify);
+        string path = Path.Combine(folder, "Taskbar Fantasy " + timeProvider.GetLocalNow().ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture) + ".png");
+        try
+        {
+            Directory.CreateDirectory(folder);
+            await RequestSaveScreenshot(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            SetError(ErrorSource.Other, "Could not save the screenshot: " + exception.Message);
+        }
+    }
+
+    // Moves the launcher to another update channel, from Settings. Null means it switched; a string
+    // is the reason it did not, shown there.
+    public async Task<string?> SwitchChannelAsync(string name)
+    {
+        // The game and a download, running or paused, belong to the current channel's folder.
+        if (isGameRunning || gameLauncher.IsRunning)
+            return "Close the game before switching channels.";
+
+        if (ButtonState == PlayButtonState.Working || IsPatching || IsPaused)
+            return "Finish or cancel the download before switching channels.";
+
+        try
+        {
+            LauncherSettings current = await settingsStore.ReadAsync();
+            await settingsStore.WriteAsync(current with { UpdateChannel = name });
+            channel.Select(name);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return "Could not switch the channel: " + exception.Message;
+        }
+
+        // Every check still in flight belongs to the old channel and is now dropped.
+        channelEpoch++;
+        VersionLabel = DefaultVersionLabel;
+        GameVersionShort = null;
+        GameVersionAbout = null;
+        remoteVersion = null;
+        downloadBytes = null;
+        readyNote = null;
+        PatchProgress = 0;
+        ResetDownloadStats();
+        ClearError();
+        OnPropertyChanged(nameof(ChannelBadge));
+        OnPropertyChanged(nameof(HasChannelBadge));
+
+        BeginRecheck();
+        _ = RefreshGameVersionLabelAsync();
+        _ = RefreshButtonStateAsync();
+        return null;
+    }
+
     [RelayCommand]
     private async Task RetryConnectionAsync()
     {

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -87,9 +88,9 @@ public partial class MainWindow : Window
         var button = new Button();
         button.Classes.Add("dot");
         button.BindClass("current", new Binding("IsCurrent"), null);
-        button.Bind(Button.CommandProperty, ViewModelCommand("ShowNewsCommand"));
+        button.Bind(Button.CommandProperty, ViewModelCommand("ShowBannerCommand"));
         // An empty binding passes the item itself as the command parameter, so the view model
-        // receives the clicked news entry rather than an index.
+        // receives the clicked dot rather than an index.
         button.Bind(Button.CommandParameterProperty, new Binding());
         // The dot has no text content, so screen readers get this name instead.
         AutomationProperties.SetName(button, "Show news");
@@ -101,11 +102,11 @@ public partial class MainWindow : Window
         var button = new Button();
         button.Classes.Add("ntab");
         button.BindClass("selected", new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, ViewModelCommand("SelectTabCommand"));
+        button.Bind(Button.CommandProperty, ViewModelCommand("SelectNewsTabCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
 
         var text = new TextBlock { LineHeight = 19.5 };
-        text.Bind(TextBlock.TextProperty, new Binding("Title"));
+        text.Bind(TextBlock.TextProperty, new Binding("Name"));
         button.Content = text;
         return button;
     }

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -70,6 +71,7 @@ public partial class MainWindow : Window
         viewModel.RequestPickInstallFolder = PickInstallFolderAsync;
         viewModel.RequestHideToTray = HideToTray;
         viewModel.RequestQuit = Quit;
+        viewModel.RequestSaveScreenshot = SaveScreenshotAsync;
         viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         StartMonitoringGame();
@@ -86,6 +88,14 @@ public partial class MainWindow : Window
 
         // Null when the picker is cancelled or the chosen folder has no local path.
         return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
+    }
+
+    private Task SaveScreenshotAsync(string path)
+    {
+        using var bitmap = new RenderTargetBitmap(PixelSize.FromSize(Bounds.Size, RenderScaling), new Vector(96, 96) * RenderScaling);
+        bitmap.Render(this);
+        bitmap.Save(path);
+        return Task.CompletedTask;
     }
 
     public void AttachForPreview(MainViewModel mainViewModel)

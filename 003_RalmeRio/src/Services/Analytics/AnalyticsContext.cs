@@ -65,3 +65,9 @@ public sealed record AnalyticsContext(string Channel, string Platform, string Bu
         return $"{platform}-{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}";
     }
 }
+
+/// <summary>
+/// Where the records go, where the queue and the install id are kept, and the tags stamped on every
+/// record.
+/// </summary>
+public sealed record AnalyticsOptions(string Endpoint, string Directory, AnalyticsContext Context);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using RalmeRio.Models;
 
 namespace RalmeRio.Services.Analytics;
 
