@@ -18,20 +18,20 @@ namespace RalmeRio.Views;
 public partial class MainWindow : Window
 {
     // Horizontal panel holding the news dots.
-    internal static readonly FuncTemplate<Panel?> NewsDotsPanelTemplate =
+    public static readonly FuncTemplate<Panel?> NewsDotsPanelTemplate =
         new(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 });
 
     // Horizontal panel holding the news tabs.
-    internal static readonly FuncTemplate<Panel?> NewsTabsPanelTemplate =
+    public static readonly FuncTemplate<Panel?> NewsTabsPanelTemplate =
         new(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 22 });
 
-    internal static readonly FuncDataTemplate<object> NewsDotTemplate =
+    public static readonly FuncDataTemplate<object> NewsDotTemplate =
         new((_, _) => CreateNewsDot());
 
-    internal static readonly FuncDataTemplate<object> NewsTabTemplate =
+    public static readonly FuncDataTemplate<object> NewsTabTemplate =
         new((_, _) => CreateNewsTab());
 
-    internal static readonly FuncDataTemplate<object> NewsRowTemplate =
+    public static readonly FuncDataTemplate<object> NewsRowTemplate =
         new((_, _) => CreateNewsRow());
 
     protected override void OnOpened(EventArgs e)

@@ -156,9 +156,10 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var hit = text.TextLayout.HitTestPoint(point);
-        // Every text position from LinkStart to the end of the bullet counts as the link.
-        return hit.IsInside && hit.TextPosition >= bullet.LinkStart;
+        // Every text position from LinkStart to the end of the bullet counts as the link, on
+        // whichever line the label wraps to.
+        return text.TextLayout.HitTestTextRange(bullet.LinkStart, bullet.LinkLabel!.Length)
+            .Any(bounds => bounds.Contains(point));
     }
 
     private void OnRequestMinimizeAfterLaunch()
