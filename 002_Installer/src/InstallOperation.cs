@@ -83,7 +83,9 @@ public static class InstallOperation
         IProgress<InstallProgressReport> progress,
         CancellationToken cancellationToken)
     {
-        return RunAsync(
+        // Runs on the thread pool: extracting and copying are synchronous, and on the UI thread
+        // they would freeze the window (ring and status included) until the install ends.
+        return Task.Run(() => RunAsync(
             installDirectory,
             RegistryKeyPath,
             ResolveStartMenuGroupDirectory(),
@@ -91,7 +93,7 @@ public static class InstallOperation
             ReadEmbeddedPayloadVersion(),
             progress,
             cancellationToken,
-            createDesktopShortcut ? ResolveDesktopDirectory() : null);
+            createDesktopShortcut ? ResolveDesktopDirectory() : null));
     }
 
     /// <summary>

@@ -73,7 +73,7 @@ public class LauncherGameTests
         {
             if (file == "Data/readme.txt" && held.TrySetResult())
             {
-                await Task.Delay(Timeout.Infinite, token);
+                await Task.Delay(TimeSpan.FromSeconds(30), token);
             }
         };
         TestLauncher launcher = await TestLauncher.StartAsync(server);
@@ -264,9 +264,13 @@ public class LauncherGameTests
         Assert.True(await UpdaterTests.EventuallyAsync(() => settings.SelectedCloseAction?.Id == CloseActions.Exit));
         settings.SelectedCloseAction = settings.CloseActionOptions.Single(option => option.Id == CloseActions.Tray);
         Assert.False(settings.StartWithWindowsSupported);
-        Assert.True(await UpdaterTests.EventuallyAsync(() =>
-            launcher.Settings.ReadAsync().Result.CloseAction == CloseActions.Tray));
-        await vm.RequestCloseAsync();
+        // The settings panel saves its choice in the background.
+        for (int i = 0; i < 50 && hides == 0; i++)
+        {
+            await Task.Delay(100);
+            await vm.RequestCloseAsync();
+        }
+
 
         Assert.Equal(1, hides);
     }

@@ -113,7 +113,7 @@ public class LauncherRuleTests
         server.BeforeDownload = async (_, token) =>
         {
             held.TrySetResult();
-            await Task.Delay(Timeout.Infinite, token);
+            await Task.Delay(TimeSpan.FromSeconds(30), token);
         };
         TestLauncher launcher = await TestLauncher.StartAsync(server, baked: LauncherEnvironment.Develop);
         MainViewModel vm = launcher.ViewModel;

@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// One test at a time: the launcher sees a game started by any test as its own running game.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RalmeRio.Tests;
 
 internal static class TestEnvironment
