@@ -190,6 +190,8 @@ public class LauncherGameTests
         Assert.False(Directory.Exists(launcher.Paths.GameDirectory));
         Assert.False(File.Exists(launcher.Paths.InstalledManifestPath));
         Assert.Equal(MainButtonKind.Install, vm.MainButton);
+        Assert.Equal("v0.1.0", vm.VersionLabel);
+        Assert.Equal(string.Empty, vm.DetailText);
     }
 
     [Fact]

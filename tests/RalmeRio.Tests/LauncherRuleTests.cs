@@ -130,6 +130,32 @@ public class LauncherRuleTests
         Assert.Null((await launcher.Settings.ReadAsync()).UpdateChannel);
     }
 
+    [Fact]
+    public async Task AGameThatExitsDuringADownloadLeavesTheDownloadAsItIs()
+    {
+        FakeUpdateServer server = new();
+        TaskCompletionSource held = new();
+        TaskCompletionSource release = new();
+        server.BeforeDownload = async (_, _) =>
+        {
+            held.TrySetResult();
+            await release.Task;
+        };
+        TestLauncher launcher = await TestLauncher.StartAsync(server);
+        MainViewModel vm = launcher.ViewModel;
+        Task install = vm.MainActionCommand.ExecuteAsync(null);
+        await held.Task;
+
+        vm.SetGameRunning(true);
+        vm.NotifyGameExited();
+        await Task.Delay(200);
+
+        Assert.Equal(MainButtonKind.Updating, vm.MainButton);
+        release.SetResult();
+        await install;
+        Assert.Equal(MainButtonKind.Play, vm.MainButton);
+    }
+
     private static (PatcherService, InstallPaths) Patcher(FakeUpdateServer server)
     {
         InstallPaths paths = new(TestEnvironment.TempFolder("channel"));

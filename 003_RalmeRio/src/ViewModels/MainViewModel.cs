@@ -1107,8 +1107,10 @@ public partial class MainViewModel : ViewModelBase
         PatchProgress = 0;
         IsPaused = false;
         ResetDownloadStats();
+        VersionLabel = DefaultVersionLabel;
         GameVersionShort = null;
         GameVersionAbout = null;
+        downloadBytes = null;
         ClearError();
         OnPropertyChanged(nameof(CanUninstall));
         UninstallCommand.NotifyCanExecuteChanged();
@@ -1221,8 +1223,10 @@ public partial class MainViewModel : ViewModelBase
         launchGraceUntil = null;
         SetRunningFlag(false);
 
-        // Checks the files again now that the client no longer holds them open.
-        _ = RefreshButtonStateAsync();
+        // Checks the files again now that the client no longer holds them open; a download under
+        // way keeps its state, and the check its end makes.
+        if (ButtonState != PlayButtonState.Working)
+            _ = RefreshButtonStateAsync();
     }
 
     private Task DownloadAsync() => ApplyUpdateAsync();
