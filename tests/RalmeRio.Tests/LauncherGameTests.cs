@@ -311,6 +311,33 @@ public class LauncherGameTests
     }
 
     [Fact]
+    public async Task F12SavesThePictureIntoPicturesNamedByTheTime()
+    {
+        TestLauncher launcher = await TestLauncher.StartAsync(new FakeUpdateServer());
+        string? home = Environment.GetEnvironmentVariable("HOME");
+        string? saved = null;
+        launcher.ViewModel.RequestSaveScreenshot = path =>
+        {
+            saved = path;
+            return Task.CompletedTask;
+        };
+        try
+        {
+            Environment.SetEnvironmentVariable("HOME", TestEnvironment.TempFolder("home"));
+            await launcher.ViewModel.CaptureScreenshotCommand.ExecuteAsync(null);
+
+            Assert.Equal(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Pictures"), Path.GetDirectoryName(saved));
+            Assert.True(Directory.Exists(Path.GetDirectoryName(saved)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+
+        Assert.Matches(@"^Taskbar Fantasy \d{4}-\d\d-\d\d \d\d-\d\d-\d\d\.png$", Path.GetFileName(saved));
+    }
+
+    [Fact]
     public async Task AGameFolderInTheOldLayoutMovesUnderTheChannelAtStart()
     {
         FakeUpdateServer server = new();
