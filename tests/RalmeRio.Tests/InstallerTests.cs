@@ -43,20 +43,41 @@ public class InstallerTests
     }
 
     [Fact]
-    public void TheBuildEmbedsTheLauncherTheUpdaterAndTheUninstallerAsThePayload()
+    public async Task TheBuildEmbedsThePayloadWhoseInstalledUninstallerRunsAgainAfterTheUninstall()
     {
-        using Stream zipStream = typeof(InstallOperation).Assembly.GetManifestResourceStream("Installer.LauncherPayload.zip")!;
-        using ZipArchive zip = new(zipStream);
-        foreach (string program in new[] { "RalmeRio.exe", "Updater.exe", "Uninstaller.exe" })
+        Func<Stream> embeddedPayload = () => typeof(InstallOperation).Assembly.GetManifestResourceStream("Installer.LauncherPayload.zip")!;
+        using (ZipArchive zip = new(embeddedPayload()))
         {
-            ZipArchiveEntry? entry = zip.GetEntry(program);
-            Assert.NotNull(entry);
-            // The owner's execute bit of the unix mode, which extraction restores off Windows.
-            Assert.True(OperatingSystem.IsWindows() || ((entry.ExternalAttributes >> 16) & 0x40) != 0, program);
+            foreach (string program in new[] { "RalmeRio.exe", "Updater.exe", "Uninstaller.exe" })
+            {
+                ZipArchiveEntry? entry = zip.GetEntry(program);
+                Assert.NotNull(entry);
+                // The owner's execute bit of the unix mode, which extraction restores off Windows.
+                Assert.True(OperatingSystem.IsWindows() || ((entry.ExternalAttributes >> 16) & 0x40) != 0, program);
+            }
         }
 
         using StreamReader version = new(typeof(InstallOperation).Assembly.GetManifestResourceStream("Installer.LauncherPayload.version.txt")!);
         Assert.True(Version.TryParse(version.ReadToEnd().Trim(), out _));
+
+        // The installed Uninstaller runs from the install folder, and again once it has emptied it.
+        // On Linux the Start Menu folder is "", so the group resolves under the working directory.
+        string root = TestEnvironment.TempFolder("installer-payload");
+        string install = Path.Combine(root, "Taskbar Fantasy");
+        await InstallOperation.RunAsync(
+            install, UninstallOperation.RegistryKeyPath, Path.Combine(root, "Programs", "Taskbar Fantasy"), embeddedPayload, "1.2.3",
+            new SynchronousProgress(_ => { }), CancellationToken.None);
+        string uninstaller = Path.Combine(install, "Uninstaller.exe");
+
+        (int exitCode, string output) = await UpdaterTests.RunAsync(root, uninstaller);
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal(["Uninstaller.exe"], Directory.GetFileSystemEntries(install).Select(Path.GetFileName));
+
+        (exitCode, output) = await UpdaterTests.RunAsync(root, uninstaller);
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("No Taskbar Fantasy Launcher install was found registered for this user.", output);
     }
 
     [Fact]

@@ -217,7 +217,7 @@ public class LauncherGameTests
     }
 
     [Fact]
-    public async Task ADevelopBuildSwitchesChannelsAndAnEmptyChannelSaysSo()
+    public async Task ADevelopBuildOpensItsMarketplaceSwitchesChannelsAndAnEmptyChannelSaysSo()
     {
         FakeUpdateServer server = new();
         TestLauncher launcher = await TestLauncher.StartAsync(server, baked: LauncherEnvironment.Develop);
@@ -226,6 +226,9 @@ public class LauncherGameTests
         Assert.Equal("DEVELOP", vm.ChannelBadge);
         Assert.Equal(MainButtonKind.Retry, vm.MainButton);
         Assert.Equal(ChannelUnavailableException.MessageFor("develop"), vm.DetailText);
+        vm.OpenNewsCommand.Execute(BetaNotice.Item);
+        vm.OpenBulletLinkCommand.Execute(vm.OpenNewsText!.Blocks.OfType<NewsBulletList>().SelectMany(list => list.Items).Single(bullet => bullet.HasLink));
+        Assert.Equal([EnvironmentHosts.MarketplaceDevelop], launcher.OpenedUrls);
 
         server.Games["develop"] = FakeUpdateServer.Release.Game("0.2.0", 5);
         await vm.MainActionCommand.ExecuteAsync(null);
@@ -302,7 +305,7 @@ public class LauncherGameTests
         NewsBullet link = vm.OpenNewsText!.Blocks.OfType<NewsBulletList>().SelectMany(list => list.Items).Single(bullet => bullet.HasLink);
         vm.OpenBulletLinkCommand.Execute(link);
         vm.OpenNewsLinkCommand.Execute(null);
-        Assert.Equal(["https://market.game.example/", "https://discord.gg/INVITE_CODE"], launcher.OpenedUrls);
+        Assert.Equal([EnvironmentHosts.MarketplaceProduction, "https://discord.gg/INVITE_CODE"], launcher.OpenedUrls);
 
         vm.ShowArticleInEnglishCommand.Execute(null);
         Assert.Equal("[Beta Notice] Welcome to the Taskbar Fantasy Beta", vm.OpenNewsText!.Title);

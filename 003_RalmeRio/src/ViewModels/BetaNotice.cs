@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using RalmeRio.Models;
+using RalmeRio.Services;
 
 namespace RalmeRio.ViewModels;
 
@@ -45,7 +46,7 @@ public static class BetaNotice
         new NewsBulletList([
             "Jobs: every Class 1 job (Swordsman, Archer, Mage, Acolyte and Thief).",
             "Level cap: your heroes can reach Level 40.",
-            new NewsBullet("Marketplace: try listing and selling your items. Beta trades are for testing only.", "Open the Marketplace ↗", "https://market.game.example/"),
+            new NewsBullet("Marketplace: try listing and selling your items. Beta trades are for testing only.", "Open the Marketplace ↗", LauncherLinks.Marketplace),
         ]),
 
         new NewsHeading("2. Getting started"),
@@ -90,7 +91,7 @@ public static class BetaNotice
         new NewsBulletList([
             "อาชีพ: อาชีพ Class 1 ทั้งหมด (Swordsman, Archer, Mage, Acolyte และ Thief)",
             "เลเวลสูงสุด: ฮีโร่เก็บเลเวลได้ถึง Lv. 40",
-            new NewsBullet("Marketplace: ลองตั้งขายไอเทมของคุณได้ การซื้อขายช่วงเบต้าเป็นการทดสอบเท่านั้น", "เปิด Marketplace ↗", "https://market.game.example/"),
+            new NewsBullet("Marketplace: ลองตั้งขายไอเทมของคุณได้ การซื้อขายช่วงเบต้าเป็นการทดสอบเท่านั้น", "เปิด Marketplace ↗", LauncherLinks.Marketplace),
         ]),
 
         new NewsHeading("2. เริ่มเล่นยังไง"),
