@@ -197,7 +197,7 @@ namespace Uninstaller
                 {
                     Directory.Delete(directory);
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
                     // Non-empty (still holding files we couldn't delete) or protected; skip it.
                 }

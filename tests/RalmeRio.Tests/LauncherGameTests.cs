@@ -29,6 +29,18 @@ public class LauncherGameTests
     }
 
     [Fact]
+    public async Task AFolderChosenAtADriveRootStaysThatRoot()
+    {
+        string folder = TestEnvironment.TempFolder("launcher");
+        string root = Path.GetPathRoot(folder)!;
+        await new LauncherSettingsStore(folder).WriteAsync(LauncherSettings.Default with { GameDataDirectory = root }, CancellationToken.None);
+        TestLauncher launcher = await TestLauncher.StartAsync(new FakeUpdateServer(), folder);
+
+        Assert.Equal(root, launcher.ViewModel.GameFilesFolder);
+        Assert.Equal(Path.Combine(root, "production", "Game"), launcher.Paths.GameDirectory);
+    }
+
+    [Fact]
     public async Task InstallShowsItsProgressThenOffersPlay()
     {
         FakeUpdateServer server = new();

@@ -44,10 +44,10 @@ public sealed class GameDataLocation
         try
         {
             // Relative paths are rejected rather than resolved against the current directory.
-            // Trailing separators are trimmed so that "C:\Games\" and "C:\Games" compare equal.
+            // Trailing separators are trimmed so that "C:\Games\" and "C:\Games" compare equal; a
+            // root such as "C:\" or "/" keeps its own.
             return Path.IsPathFullyQualified(folder)
-                ? Path.GetFullPath(folder).TrimEnd(
-                    Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                ? Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder))
                 : null;
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)

@@ -36,10 +36,11 @@ public class LauncherManifestClient(HttpClient httpClient, Func<string> environm
 
             response = await httpResponse.Content.ReadFromJsonAsync<CheckForUpdateResponse>(cancellationToken);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException)
+                                   && !cancellationToken.IsCancellationRequested)
         {
-            // A timeout reaches here as TaskCanceledException, so a cancellation requested by the
-            // caller is also reported as unreachable rather than as cancelled.
+            // A timeout reaches here as TaskCanceledException; a cancellation requested by the
+            // caller passes on as it is.
             throw new ManifestException("Could not reach the update server.", ex);
         }
 

@@ -34,7 +34,8 @@ public class ManifestClient(HttpClient httpClient, Func<string> channelName) : I
 
             response = await httpResponse.Content.ReadFromJsonAsync<CheckForUpdateResponse>(cancellationToken);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException)
+                                   && !cancellationToken.IsCancellationRequested)
         {
             throw new ManifestException("Could not reach the update server.", ex);
         }

@@ -813,6 +813,7 @@ public partial class MainViewModel : ViewModelBase
             return false;
         }
 
+        string previous = gameDataLocation.Root;
         try
         {
             LauncherSettings current = await settingsStore.ReadAsync();
@@ -828,6 +829,8 @@ public partial class MainViewModel : ViewModelBase
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
+            // Not taken, so the folder in use stays the one that is saved.
+            gameDataLocation.Set(previous);
             SetError(ErrorSource.Other, "Could not save the install folder: " + exception.Message);
             return false;
         }

@@ -34,6 +34,8 @@ public partial class MainWindow : Window
     public static readonly FuncDataTemplate<object> NewsRowTemplate =
         new((_, _) => CreateNewsRow());
 
+    private bool minimizeRestoreHooked;
+
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
@@ -46,11 +48,16 @@ public partial class MainWindow : Window
         Width = Bounds.Width;
         CanResize = false;
         Height = Bounds.Height;
+        // Opened again each time the window comes back from the tray, so the handler is added once.
+        if (minimizeRestoreHooked)
+            return;
+        minimizeRestoreHooked = true;
         PropertyChanged += (_, args) =>
         {
-            // Only the transition into Minimized triggers re-pinning; restoring or maximizing does
-            // nothing here.
-            if (args.Property == Window.WindowStateProperty && WindowState == WindowState.Minimized)
+            // Only the restore from Minimized triggers re-pinning, to the restored bounds;
+            // minimizing or maximizing does nothing here.
+            if (args.Property == Window.WindowStateProperty && WindowState == WindowState.Normal
+                && args.GetOldValue<WindowState>() == WindowState.Minimized)
                 FixOnMinimizeRestore();
         };
     }
