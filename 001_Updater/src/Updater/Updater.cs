@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -99,13 +98,9 @@ public sealed class UpdaterLog
             // overlapping runs.
             File.AppendAllText(Path, $"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ss.fffZ} [updater {Environment.ProcessId}] {message}{Environment.NewLine}");
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _ = ex; // Logging must never break the update itself.
-        }
-        catch (UnauthorizedAccessException ex)
-        {
-            _ = ex;
+            // Logging must never break the update itself.
         }
     }
 }
