@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace RalmeRio.Models;
 
 public record NewsItem(

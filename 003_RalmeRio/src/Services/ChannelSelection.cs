@@ -2,8 +2,8 @@ namespace RalmeRio.Services;
 
 public sealed class ChannelSelection
 {
-    private string overrideValue;
-    private string baked;
+    private readonly string? overrideValue;
+    private readonly string? baked;
     /// <summary>
     /// Volatile because Select can write it while other threads read Name.
     /// </summary>
@@ -11,8 +11,8 @@ public sealed class ChannelSelection
 
     public ChannelSelection(string? overrideValue, string? initialSaved, string? baked)
     {
-        this.overrideValue = overrideValue!;
-        this.baked = baked!;
+        this.overrideValue = overrideValue;
+        this.baked = baked;
         saved = initialSaved;
     }
 

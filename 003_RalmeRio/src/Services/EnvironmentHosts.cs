@@ -13,8 +13,8 @@ public static class EnvironmentHosts
     /// including unknown ones, gets production.
     /// </summary>
     public static string ApiFor(string environment) =>
-        environment == "develop" ? ApiDevelop : ApiProduction;
+        environment == LauncherEnvironment.Develop ? ApiDevelop : ApiProduction;
 
     public static string MarketplaceFor(string environment) =>
-        environment == "develop" ? MarketplaceDevelop : MarketplaceProduction;
+        environment == LauncherEnvironment.Develop ? MarketplaceDevelop : MarketplaceProduction;
 }

@@ -4,7 +4,7 @@ namespace RalmeRio.Services;
 ///     Outcome of a launcher-update check, decided once so the launcher's own update check
 ///     and the Settings panel's manual "Check for Launcher Update" button show the SAME result.
 ///     <see cref="UpToDate" /> and <see cref="CheckFailed" /> carry no version; only
-///     <see cref="UpdateAvailable" /> does.
+///     <see cref="LauncherUpdateCheckResult.UpdateAvailable" /> does.
 /// </summary>
 public record LauncherUpdateCheckOutcome(
     LauncherUpdateCheckResult Result,
@@ -27,7 +27,7 @@ public record LauncherUpdateCheckOutcome(
 
 /// <summary>
 ///     Owns the launcher's own updates: checking whether a newer build is available and driving
-///     the download-and-relaunch. Both the launcher's automatic check (<see cref="LauncherUpdateChecker" />)
+///     the download-and-relaunch. Both the launcher's automatic check
 ///     and the Settings panel's manual check go through this one service, so they can never
 ///     disagree about what a check means — only its implementation touches the network.
 /// </summary>

@@ -1,9 +1,7 @@
-using RalmeRio.Models;
-
 namespace RalmeRio.Services;
 
 /// <summary>
-///     Resolves the install paths for a given root. Passing the same <see cref="Root" />
+///     Resolves the install paths for a given root. Passing the same <c>root</c>
 ///     the build control panel points at (its own <c>GameDataRoot</c> setting) is what
 ///     makes the control panel "deploy" just a matter of building into the right folder;
 ///     the launcher itself never writes under here unless asked to repair/update.

@@ -41,13 +41,13 @@ public static class LauncherEnvironment
     {
         AssemblyMetadataAttribute? attribute = typeof(LauncherEnvironment).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>()
-            .FirstOrDefault(attribute => attribute.Key == MetadataKey);
+            .FirstOrDefault(candidate => candidate.Key == MetadataKey);
         return attribute?.Value;
     }
 
     /// <summary>
     ///     The environment this install is actually on. A known override wins; anything else
-    ///     falls through to the default concern — see there for what that does per build.
+    ///     falls through to <see cref="Default" /> — see there for what that does per build.
     /// </summary>
     internal static string Resolve(string? overrideValue, string? saved, string? baked)
     {

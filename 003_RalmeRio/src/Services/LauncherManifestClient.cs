@@ -57,7 +57,7 @@ public class LauncherManifestClient(HttpClient httpClient, Func<string> environm
             throw new ManifestException(
                 $"This launcher's update format is out of date (schema {manifest.SchemaVersion} is newer " +
                 $"than the {SupportedSchemaVersion} this build understands). This will resolve automatically " +
-                $"on a future check.");
+                "on a future check.");
         }
 
         return manifest;

@@ -1,8 +1,3 @@
-using System.IO;
-using System.Runtime.Versioning;
-using System.Text.Json.Serialization;
-using Avalonia.Threading;
-
 namespace RalmeRio.Services;
 
 /// <summary>

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -123,7 +121,7 @@ public class LauncherUpdateService : LauncherUpdateServiceBase, ILauncherUpdateS
             remoteManifest.Version,
             remoteManifest.BuildNumber,
             $"The last launcher update did not apply. {attemptResult}. You can keep using the launcher as it is. "
-            + "Details are in " + "launcher-update.log" + " in the launcher folder.");
+            + "Details are in " + LauncherUpdateLog.FileName + " in the launcher folder.");
     }
 
     /// <summary>
@@ -191,11 +189,11 @@ public class LauncherUpdateService : LauncherUpdateServiceBase, ILauncherUpdateS
     /// </summary>
     internal static bool IsLocalState(string relativePath) =>
         relativePath.EndsWith(".bak", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(relativePath, "installed-launcher-manifest.json", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(relativePath, "launcher-settings.json", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(relativePath, "launcher-hash-cache.json", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(relativePath, "launcher-update.log", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(relativePath, "launcher-update-attempt.json", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(relativePath, LauncherVersionStore.FileName, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(relativePath, LauncherSettingsStore.LauncherSettingsFileName, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(relativePath, FileHashCache.FileName, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(relativePath, LauncherUpdateLog.FileName, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(relativePath, LauncherUpdateAttempt.FileName, StringComparison.OrdinalIgnoreCase)
         || relativePath.StartsWith("Staging/", StringComparison.OrdinalIgnoreCase)
         || relativePath.StartsWith("GameData/", StringComparison.OrdinalIgnoreCase);
 
@@ -208,7 +206,7 @@ public class LauncherUpdateService : LauncherUpdateServiceBase, ILauncherUpdateS
         if (!Directory.Exists(rootDirectory))
             return hashes;
 
-        var cache = new FileHashCache(Path.Combine(rootDirectory, "launcher-hash-cache.json"));
+        var cache = new FileHashCache(Path.Combine(rootDirectory, FileHashCache.FileName));
         var cached = cache.Load();
         var current = new Dictionary<string, FileHashCache.Entry>(StringComparer.OrdinalIgnoreCase);
         var changed = false;
@@ -323,7 +321,7 @@ public class LauncherUpdateService : LauncherUpdateServiceBase, ILauncherUpdateS
 
         // The files are about to be replaced; any recorded hash would describe
         // the old build.
-        FileHashCache.Delete(Path.Combine(launcherDirectory, "launcher-hash-cache.json"));
+        FileHashCache.Delete(Path.Combine(launcherDirectory, FileHashCache.FileName));
 
         // Recorded immediately before the Updater is started, so an attempt that
         // wrote nothing back at least names which build and how many files were
@@ -434,7 +432,7 @@ public class LauncherUpdateService : LauncherUpdateServiceBase, ILauncherUpdateS
             }
         }
 
-        throw new ManifestException($"Failed to download and verify {file.Path} after {3} attempts.");
+        throw new ManifestException($"Failed to download and verify {file.Path} after 3 attempts.");
     }
 
     private static async Task<string> ComputeSha256Async(string filePath, CancellationToken cancellationToken)

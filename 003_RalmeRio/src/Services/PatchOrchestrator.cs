@@ -1,5 +1,3 @@
-using RalmeRio.Models;
-
 namespace RalmeRio.Services;
 
 public enum UpdateCheckResult

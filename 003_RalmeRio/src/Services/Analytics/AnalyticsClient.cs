@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RalmeRio.Models;
 
 namespace RalmeRio.Services.Analytics;
 
@@ -178,7 +177,7 @@ public sealed class AnalyticsClient : IAnalytics, IDisposable
 
         var channel = AnalyticsContext.ChannelFor(
             LauncherEnvironment.IsDeveloperBuild(LauncherEnvironment.OverrideValue(), LauncherEnvironment.BakedValue()),
-            Environment.GetEnvironmentVariable("MELSAVIA_ANALYTICS_CHANNEL"));
+            Environment.GetEnvironmentVariable(AnalyticsContext.ChannelVariable));
         var context = new AnalyticsContext(
             channel, AnalyticsContext.CurrentPlatform(), build, AnalyticsContext.DescribeOs());
 
@@ -420,7 +419,7 @@ public sealed class AnalyticsClient : IAnalytics, IDisposable
 
             log($"server answered {status}, will retry");
             var retryAfter = response.Headers.RetryAfter?.Delta
-                             ?? (response.Headers.RetryAfter?.Date is { } date ? date - now : (TimeSpan?)null);
+                             ?? (response.Headers.RetryAfter?.Date is { } date ? date - now : null);
             return Backoff(response.StatusCode == System.Net.HttpStatusCode.TooManyRequests, retryAfter);
         }
     }

@@ -42,7 +42,7 @@ public sealed class AnalyticsGameLauncher(IGameLauncher inner, IAnalytics analyt
         if (analytics.FirstLaunchPending)
         {
             analytics.FirstLaunchPending = false;
-            analytics.InstallProgress("first_launch");
+            analytics.InstallProgress(AnalyticsSteps.FirstLaunch);
             analytics.RequestFlush();
         }
 

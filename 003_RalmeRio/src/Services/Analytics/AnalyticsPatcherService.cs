@@ -115,7 +115,7 @@ public sealed class AnalyticsPatcherService(
             }
 
             lastCheck = key;
-            analytics.UpdateEvent("check", installed, offeredLabel);
+            analytics.UpdateEvent(UpdateActions.Check, installed, offeredLabel);
         }
         catch (Exception)
         {
@@ -199,7 +199,7 @@ public sealed class AnalyticsPatcherService(
                 if (report.Phase == PatchPhase.Downloading && downloadStarted is null)
                 {
                     downloadStarted = Stopwatch.GetTimestamp();
-                    Emit("download_start", "download_start", withSize: true);
+                    Emit(AnalyticsSteps.DownloadStart, UpdateActions.DownloadStart, withSize: true);
                 }
                 else if (report.Phase == PatchPhase.Applying && applyStarted is null)
                 {
@@ -209,8 +209,8 @@ public sealed class AnalyticsPatcherService(
                     if (downloadStarted is { } started)
                     {
                         Emit(
-                            "download_done",
-                            "download_done",
+                            AnalyticsSteps.DownloadDone,
+                            UpdateActions.DownloadDone,
                             withSize: true,
                             durationSeconds: Seconds(started, applyStarted.Value));
                     }
@@ -237,7 +237,7 @@ public sealed class AnalyticsPatcherService(
                 // that already had a build.
                 if (firstInstall)
                 {
-                    owner.Analytics.InstallProgress("install_done");
+                    owner.Analytics.InstallProgress(AnalyticsSteps.InstallDone);
                     // The launch wrapper consumes this flag and sends first_launch after the game
                     // actually starts.
                     owner.Analytics.FirstLaunchPending = true;
@@ -249,7 +249,7 @@ public sealed class AnalyticsPatcherService(
                     // run that never applied reports none.
                     var duration = applyStarted is { } started ? Seconds(started, Stopwatch.GetTimestamp()) : (int?)null;
                     owner.Analytics.UpdateEvent(
-                        "apply_ok",
+                        UpdateActions.ApplyOk,
                         from,
                         installed != UnknownBuild ? installed : owner.OfferedBuild,
                         durationSeconds: duration);
@@ -270,15 +270,15 @@ public sealed class AnalyticsPatcherService(
                 var reason = AnalyticsFailure.Classify(exception);
                 if (firstInstall)
                 {
-                    owner.Analytics.InstallProgress("fail", reason);
+                    owner.Analytics.InstallProgress(AnalyticsSteps.Fail, reason);
                 }
                 else
                 {
                     // A failure after applying began is counted as a rollback; any earlier failure
                     // is an apply_fail.
                     var action = lastPhase == PatchPhase.Applying
-                        ? "rollback"
-                        : "apply_fail";
+                        ? UpdateActions.Rollback
+                        : UpdateActions.ApplyFail;
                     owner.Analytics.UpdateEvent(action, from, owner.OfferedBuild, failReason: reason);
                 }
 
@@ -343,18 +343,18 @@ internal static class AnalyticsFailure
             switch (current)
             {
                 case UnauthorizedAccessException:
-                    return "permission";
+                    return FailReasons.Permission;
                 case IOException io when IsDiskFull(io):
-                    return "disk_full";
+                    return FailReasons.DiskFull;
                 // A cancellation that was not requested by the caller, such as an HTTP timeout,
                 // lands here as network.
                 case HttpRequestException or System.Net.Sockets.SocketException
                     or TimeoutException or TaskCanceledException:
-                    return "network";
+                    return FailReasons.Network;
             }
         }
 
-        return "other";
+        return FailReasons.Other;
     }
 
     private static bool IsDiskFull(IOException exception)

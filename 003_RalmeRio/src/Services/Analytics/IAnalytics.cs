@@ -1,6 +1,5 @@
 namespace RalmeRio.Services.Analytics;
 
-using RalmeRio.Models;
 
 public static class AnalyticsSteps
 {
