@@ -1,8 +1,3 @@
-using System;
-using System.IO;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -108,7 +103,7 @@ public class App : Application
                         "Library", "Application Support", "RalmeRio"),
                     Path.Combine(
                         MacLauncherUpdateService.ResolveDefaultBundlePath(),
-                        "Contents", "Resources", "installed-launcher-manifest.json"))
+                        "Contents", "Resources", LauncherVersionStore.FileName))
                 : new LauncherVersionStore());
             services.AddSingleton<ILauncherUpdateService>(sp => OperatingSystem.IsMacOS()
                 ? new MacLauncherUpdateService(
@@ -152,7 +147,7 @@ public class App : Application
             mainViewModel.InstallFolder = appDirectory;
 
             var mainWindow = new MainWindow { DataContext = mainViewModel };
-            mainWindow.AttachMinimizeHandler(mainViewModel);
+            mainWindow.AttachViewModel(mainViewModel);
             // A quit request hides the window and shuts the application down.
             mainWindow.QuitRequested += (_, _) =>
             {

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using RalmeRio.Models;
 using RalmeRio.Services;
 
@@ -30,7 +29,7 @@ public static class BetaNotice
     /// and the notice would get a null body and a null translation. The blocks appear in list
     /// order: greeting, an intro with its lead line, four numbered sections, then a bold sign-off
     /// whose "\n" puts the team name on its own line. The marketplace bullet is the only block that
-    /// carries a link, so the URL is written here and again in Thai.
+    /// carries a link, and both lists take it from LauncherLinks.Marketplace.
     /// </summary>
     private static IReadOnlyList<NewsBlock> English { get; } = new NewsBlock[]
     {
@@ -76,8 +75,8 @@ public static class BetaNotice
     /// This list mirrors English block for block: the same count, order and block types, and the
     /// same bullet count in each list. The job names, "Marketplace", "Class 1" and the wiki address
     /// stay in English, and "Dismantle" and "Refine" follow their Thai words in parentheses, so
-    /// players match them to the in-game labels. When you edit the marketplace URL, the wiki
-    /// address or the section numbers, change both lists together. Otherwise switching languages
+    /// players match them to the in-game labels. When you edit the wiki address or the section
+    /// numbers, change both lists together. Otherwise switching languages
     /// shows different links or headings.
     /// </summary>
     private static IReadOnlyList<NewsBlock> Thai { get; } = new NewsBlock[]

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -14,7 +13,7 @@ public partial class MainViewModel : ViewModelBase
 {
     public const string ConnectionErrorMessage = "Could not reach the update server. Check your connection, then retry.";
 
-    private static readonly System.TimeSpan LaunchGracePeriod = System.TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan LaunchGracePeriod = TimeSpan.FromSeconds(15);
 
     private readonly IPatcherService patcherService;
     private readonly IGameLauncher gameLauncher;
@@ -23,14 +22,14 @@ public partial class MainViewModel : ViewModelBase
     private readonly ILauncherUpdateService launcherUpdateService;
     private readonly ILauncherSettingsStore settingsStore;
     private readonly IVersionStore versionStore;
-    private readonly System.TimeProvider timeProvider;
+    private readonly TimeProvider timeProvider;
     private readonly ChannelSelection channel;
     private readonly GameDataLocation? gameDataLocation;
 
     // Shown until an installed version has been read.
     private const string DefaultVersionLabel = "v0.1.0";
 
-    [ObservableProperty] private string versionLabel = "v0.1.0";
+    [ObservableProperty] private string versionLabel = DefaultVersionLabel;
     [ObservableProperty] private bool isCloseConfirmOpen;
     [ObservableProperty] private bool dontAskAgainOnClose;
     [ObservableProperty] private string accountLabel = "Not signed in";
@@ -159,7 +158,7 @@ public partial class MainViewModel : ViewModelBase
             "2026-08-20",
             "Your party is ready to set out from your taskbar. Come and say hello in our Discord: meet other adventurers, share your builds, get help, and hear about updates first.",
             null,
-            "https://discord.gg/example",
+            LauncherLinks.Discord,
             "Join our Discord",
             NewsKind.Welcome),
     ];
@@ -692,10 +691,10 @@ public partial class MainViewModel : ViewModelBase
         // never turn the titlebar's × into something nobody agreed to.
         switch (saved)
         {
-            case "tray":
+            case CloseActions.Tray:
                 RequestHideToTray?.Invoke();
                 return;
-            case "exit":
+            case CloseActions.Exit:
                 RequestQuit?.Invoke();
                 return;
         }
@@ -708,7 +707,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task CloseToTrayAsync()
     {
-        await RememberCloseActionAsync("tray");
+        await RememberCloseActionAsync(CloseActions.Tray);
         IsCloseConfirmOpen = false;
         RequestHideToTray?.Invoke();
     }
@@ -716,7 +715,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task ExitLauncherAsync()
     {
-        await RememberCloseActionAsync("exit");
+        await RememberCloseActionAsync(CloseActions.Exit);
         IsCloseConfirmOpen = false;
         RequestQuit?.Invoke();
     }
@@ -744,7 +743,7 @@ public partial class MainViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private static void OpenDiscord() => LauncherLinks.Open("https://discord.gg/example");
+    private static void OpenDiscord() => LauncherLinks.Open(LauncherLinks.Discord);
 
     [RelayCommand]
     private static void OpenWebsite() => LauncherLinks.Open("https://game.example/");
@@ -1636,7 +1635,7 @@ public partial class MainViewModel : ViewModelBase
         ILauncherUpdateService launcherUpdateService,
         ILauncherSettingsStore settingsStore,
         IVersionStore versionStore,
-        System.TimeProvider? timeProvider = null,
+        TimeProvider? timeProvider = null,
         ChannelSelection? channel = null,
         GameDataLocation? gameDataLocation = null)
     {
@@ -1649,7 +1648,7 @@ public partial class MainViewModel : ViewModelBase
         this.versionStore = versionStore;
         // Injectable so the launch grace window and the speed sampling can be driven by a fixed
         // clock.
-        this.timeProvider = timeProvider ?? System.TimeProvider.System;
+        this.timeProvider = timeProvider ?? TimeProvider.System;
         // Without a channel, a selection with no name is used; the API base URL and the link
         // rewriting are both derived from its name.
         this.channel = channel ?? new ChannelSelection(null, null, null);

@@ -24,8 +24,8 @@ public partial class SettingsViewModel : ViewModelBase
     public IReadOnlyList<CloseActionOption> CloseActionOptions { get; } =
     [
         new(null!, "Ask me"),
-        new("tray", "Minimize to tray"),
-        new("exit", "Exit the launcher"),
+        new(CloseActions.Tray, "Minimize to tray"),
+        new(CloseActions.Exit, "Exit the launcher"),
     ];
 
     public IReadOnlyList<ChannelOption> ChannelOptions { get; } =

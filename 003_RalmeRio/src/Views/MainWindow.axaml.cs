@@ -1,12 +1,8 @@
-using System;
 using System.ComponentModel;
-using System.Linq;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -63,7 +59,7 @@ public partial class MainWindow : Window
         NewsCard.PointerExited += (_, _) => bannerTimer?.Start();
     }
 
-    public void AttachMinimizeHandler(MainViewModel mainViewModel)
+    public void AttachViewModel(MainViewModel mainViewModel)
     {
         viewModel = mainViewModel;
 
