@@ -1,15 +1,11 @@
-using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Avalonia.Threading;
 using RalmeRio.ViewModels;
 
@@ -40,8 +36,9 @@ public partial class MainWindow : Window
     {
         base.OnOpened(e);
 
-        // Fit-and-resize to content, then Fix so the window is sized to content:
-        // width stays at the content width, height is locked to content height.
+        // The window opens with SizeToContent set; switching it to Manual and pinning Width and
+        // Height to the measured Bounds keeps that size: width stays at the content width, height
+        // is locked to content height.
         SizeToContent = SizeToContent.Manual;
         // Pinning to the measured bounds keeps the content-fitted size once SizeToContent is
         // Manual.
@@ -58,11 +55,11 @@ public partial class MainWindow : Window
             // minimizing or maximizing does nothing here.
             if (args.Property == Window.WindowStateProperty && WindowState == WindowState.Normal
                 && args.GetOldValue<WindowState>() == WindowState.Minimized)
-                FixOnMinimizeRestore();
+                PinSizeAfterRestore();
         };
     }
 
-    private void FixOnMinimizeRestore()
+    private void PinSizeAfterRestore()
     {
         SizeToContent = SizeToContent.Manual;
         // Width is applied later at background priority, after Height and CanResize below have

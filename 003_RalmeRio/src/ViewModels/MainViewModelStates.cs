@@ -1,11 +1,3 @@
-using System.Security.Cryptography;
-using System.Threading.Channels;
-using Avalonia.Threading;
-using Microsoft.Extensions.DependencyInjection;
-using RalmeRio.Models;
-using RalmeRio.Services;
-using RalmeRio.Services.Analytics;
-
 namespace RalmeRio.ViewModels;
 
 /// <summary>
