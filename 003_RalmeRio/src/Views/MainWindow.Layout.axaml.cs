@@ -36,9 +36,8 @@ public partial class MainWindow : Window
     {
         base.OnOpened(e);
 
-        // The window opens with SizeToContent set; switching it to Manual and pinning Width and
-        // Height to the measured Bounds keeps that size: width stays at the content width, height
-        // is locked to content height.
+        // The window opens sized to its content (SizeToContent in the XAML); from here the width
+        // stays at the content width and the height is locked to the content height.
         SizeToContent = SizeToContent.Manual;
         // Pinning to the measured bounds keeps the content-fitted size once SizeToContent is
         // Manual.
